@@ -71,6 +71,17 @@ namespace acadTetris
             {
                 return;
             }
+            for (int i = 0; i <= 2; i++)
+            {
+                for (int j = 0; j <= 2; j++)
+                {
+                    if (UslovieIJ(i, j) && !this.isPostfragment(pos.x + i - 1, pos.y + j - 1))
+                    {
+                        GameField.Cells[pos.x + i - 1, pos.y + j - 1].color = 7;
+                        acad_func.acadnet_Element_SetColor(GameField.Cells[pos.x + i - 1, pos.y + j - 1].Handle, 7);
+                    }
+                }
+            }
             this.rotation += 90;
             if (this.rotation == 360)
             {
