@@ -70,9 +70,9 @@ namespace acadTetris.Tests
             acad_func.acadnet_Element_SetColor(GameField.Cells[x, y].Handle, color);
         }
 
-        private static string Text(ref strRef s)
+        private static string Text(string handle)
         {
-            return ((DBText)acad_func.acadnet_Element_GetByHandle(s.TextHandle)).TextString;
+            return ((DBText)acad_func.acadnet_Element_GetByHandle(handle)).TextString;
         }
 
         [Fact]
@@ -136,8 +136,8 @@ namespace acadTetris.Tests
             Assert.Equal(new[] { 7, 2, 7, 7 }, new[] { Color(0, 0), Color(1, 0), Color(2, 0), Color(1, 1) });
             Assert.Equal(new[] { false, true, false, false }, new[] { GameField.Cells[0, 0].post, GameField.Cells[1, 0].post, GameField.Cells[2, 0].post, GameField.Cells[1, 1].post });
             Assert.DoesNotContain(GameField.Cells.Cast<fragment>(), f => f.postDelete);
-            Assert.Equal("8", Text(ref gvars.DataScore.Score));
-            Assert.Equal("8", Text(ref gvars.DataScore.Max));
+            Assert.Equal("8", Text(gvars.DataScore.Score.TextHandle));
+            Assert.Equal("8", Text(gvars.DataScore.Max.TextHandle));
         }
 
         [Theory]
@@ -172,7 +172,7 @@ namespace acadTetris.Tests
             Land(2, 1, 2);
             GameField.Remove_Elements_Equal_Colors();
             Assert.All(Enumerable.Range(0, 4), x => Assert.Equal(7, Color(x, 0)));
-            Assert.Equal("64", Text(ref gvars.DataScore.Score));
+            Assert.Equal("64", Text(gvars.DataScore.Score.TextHandle));
         }
 
         [Fact]
@@ -221,7 +221,7 @@ namespace acadTetris.Tests
             Press(Keys.Q);
             gvars.DataScore = new Bonus();
             Run("TETRIS");
-            Assert.Equal("8", Text(ref gvars.DataScore.Max));
+            Assert.Equal("8", Text(gvars.DataScore.Max.TextHandle));
         }
 
         [Fact]
