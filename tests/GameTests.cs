@@ -70,6 +70,14 @@ namespace acadTetris.Tests
             acad_func.acadnet_Element_SetColor(GameField.Cells[x, y].Handle, color);
         }
 
+        private static void LandLine(int x, int y, int dx, int dy, int color)
+        {
+            for (int k = 0; k < 3; k++)
+            {
+                Land(x + k * dx, y + k * dy, color);
+            }
+        }
+
         private static string Text(string handle)
         {
             return ((DBText)acad_func.acadnet_Element_GetByHandle(handle)).TextString;
@@ -128,9 +136,7 @@ namespace acadTetris.Tests
         public void Matching_ThreeInARowVanishAndTheCellAboveFalls()
         {
             Run("TETRIS");
-            Land(0, 0, 1);
-            Land(1, 0, 1);
-            Land(2, 0, 1);
+            LandLine(0, 0, 1, 0, 1);
             Land(1, 1, 2);
             GameField.Remove_Elements_Equal_Colors();
             Assert.Equal(new[] { 7, 2, 7, 7 }, new[] { Color(0, 0), Color(1, 0), Color(2, 0), Color(1, 1) });
@@ -147,9 +153,7 @@ namespace acadTetris.Tests
         public void Matching_ColumnsAndDiagonalsVanishButNotUnlandedCells(int dx, int dy)
         {
             Run("TETRIS");
-            Land(2, 5, 4);
-            Land(2 + dx, 5 + dy, 4);
-            Land(2 + 2 * dx, 5 + 2 * dy, 4);
+            LandLine(2, 5, dx, dy, 4);
             Land(0, 0, 5);
             Land(1, 0, 5);
             GameField.Cells[2, 0].color = 5;
@@ -164,9 +168,7 @@ namespace acadTetris.Tests
         public void Matching_LinesThatTheFallMakesVanishToo()
         {
             Run("TETRIS");
-            Land(0, 0, 1);
-            Land(1, 0, 1);
-            Land(2, 0, 1);
+            LandLine(0, 0, 1, 0, 1);
             Land(3, 0, 2);
             Land(1, 1, 2);
             Land(2, 1, 2);
@@ -214,9 +216,7 @@ namespace acadTetris.Tests
         public void BestScore_NextGameShowsTheBestScoreOfTheDrawing()
         {
             Run("TETRIS");
-            Land(0, 0, 3);
-            Land(1, 0, 3);
-            Land(2, 0, 3);
+            LandLine(0, 0, 1, 0, 3);
             GameField.Remove_Elements_Equal_Colors();
             Press(Keys.Q);
             gvars.DataScore = new Bonus();

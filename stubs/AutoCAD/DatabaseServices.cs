@@ -9,7 +9,7 @@ using System.Linq;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    public enum OpenMode { ForRead, ForWrite, ForNotify }
+    public enum OpenMode { ForRead, ForWrite }
     public enum TextHorizontalMode { TextLeft = 0, TextRight = 2 }
     public enum DxfCode { Text = 1 }
 
