@@ -179,10 +179,15 @@ namespace acadTetris
 
         public static int acadnet_Element_GetColor(fragment f)
         {
-            Entity Ent = acadnet_Element_GetByHandle(f.Handle);
-            if (Ent != null)
+            Document doc = acadnet_ActiveDoc(); if (doc == null) return -1;
+            using (DocumentLock loc = doc.LockDocument())
+            using (Transaction trans = doc.Database.TransactionManager.StartTransaction())
             {
-                return Ent.ColorIndex;
+                Entity Ent = acadnet_Element_GetByHandle(f.Handle);
+                if (Ent != null)
+                {
+                    return Ent.ColorIndex;
+                }
             }
             return -1;
         }
