@@ -105,6 +105,8 @@ namespace acadTetris.Tests
         {
             gvars.trmInt = 10;
             Run("TETRIS");
+            GameField.ActiveFigure.Regen(1);
+            GameField.ActiveFigure.Draw();
             int color = Color(3, 16);
             Assert.True(Pump(() => GameField.Cells[3, 0].post));
             Assert.Equal(color, Color(3, 0));
