@@ -31,7 +31,7 @@ namespace acadTetris
             {
                 for (int j = 0; j < 18; j++)
                 {
-                    fragmet_delete(i, j, ref cnt);
+                    fragment_delete(i, j, ref cnt);
                 }
             }
             int moved = 0;

@@ -124,7 +124,7 @@ namespace acadTetris
             }            
         }
 
-        public static void fragmet_delete(int x, int y,ref int cdel)
+        public static void fragment_delete(int x, int y,ref int cdel)
         {
             if (Cells[x, y].canDelete)
             {
@@ -143,10 +143,10 @@ namespace acadTetris
             while(Remove_Elements_Equal_Colors_do(ref delCnt )>0)
             {
             }
-            RefrehScore(delCnt);
+            RefreshScore(delCnt);
         }
 
-        public static void RefrehScore(int delCnt)
+        public static void RefreshScore(int delCnt)
         {
             if (delCnt > 0)
             {

@@ -96,7 +96,7 @@ namespace acadTetris
             }
             return hndl;
         }
-        public static Point2d acadnet_Polyline_getCneter(Polyline pl)
+        public static Point2d acadnet_Polyline_getCenter(Polyline pl)
         {
             double w, h, x, y;
             w = Math.Abs(pl.GetPoint2dAt(0).X - pl.GetPoint2dAt(1).X) / 2;
@@ -370,7 +370,7 @@ namespace acadTetris
         public const string AC_COMM = "TETRIS";
         public const int def_Color = 7;
         public const int w = 1, FW = 7, FH = 18;
-        public const double sc = 0.9, wram = 0.4;
+        public const double sc = 0.9, frameWidth = 0.4;
         public static string gField;
         public static Bonus DataScore;
         public static Timer Tmr;

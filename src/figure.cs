@@ -75,7 +75,7 @@ namespace acadTetris
             {
                 for (int j = 0; j <= 2; j++)
                 {
-                    if (UslovieIJ(i, j) && !this.isPostfragment(pos.x + i - 1, pos.y + j - 1))
+                    if (IsCrossCell(i, j) && !this.isPostfragment(pos.x + i - 1, pos.y + j - 1))
                     {
                         GameField.Cells[pos.x + i - 1, pos.y + j - 1].color = 7;
                         acad_func.acadnet_Element_SetColor(GameField.Cells[pos.x + i - 1, pos.y + j - 1].Handle, 7);
@@ -272,7 +272,7 @@ namespace acadTetris
             }
             if (code == gvars.Ksp)
             {
-                GoToDownd();
+                GoToDown();
                 gvars.StopFigure = true;
             }            
             if (_D && gvars.StopFigure==false)
@@ -281,7 +281,7 @@ namespace acadTetris
             }
             post_move(_L, _R, _D);
         }
-        private void GoToDownd()
+        private void GoToDown()
         {
             while (CanDown())
             {
@@ -345,7 +345,7 @@ namespace acadTetris
             Move(code, false);
         }
 
-        public bool UslovieIJ(int i, int j)
+        public bool IsCrossCell(int i, int j)
         {
             if (i == 2 && j == 1)
             {
@@ -376,7 +376,7 @@ namespace acadTetris
             {
                 for (int j = 0; j <= 2; j++)
                 {
-                    if(UslovieIJ(i,j) && cells[i,j].visible())
+                    if(IsCrossCell(i,j) && cells[i,j].visible())
                     {
                             int x1 = pos.x + i - 1;
                             int y1 = pos.y + j - 1;
@@ -400,7 +400,7 @@ namespace acadTetris
             {
                 for (int j = 0; j <= 2; j++)
                 {
-                    if (UslovieIJ(i, j) && cells[i, j].color != 7)
+                    if (IsCrossCell(i, j) && cells[i, j].color != 7)
                     {
                         int x1 = pos.x + i - 1;
                         int y1 = pos.y + j - 1;
