@@ -4,40 +4,40 @@ namespace acadTetris
     {
         public static int Remove_Elements_Equal_Colors_do(ref int delCnt)
         {
-            for (int i = 0; i < 7; i++)
+            for (int i = 0; i < gvars.FW; i++)
             {
-                for (int j = 0; j < 18; j++)
+                for (int j = 0; j < gvars.FH; j++)
                 {
-                    if (i < 5)
+                    if (i < gvars.FW - 2)
                     {
                         marker_delete_fragment(ref Cells[i, j], ref Cells[i + 1, j], ref Cells[i + 2, j]);
                     }
-                    if (j < 16)
+                    if (j < gvars.FH - 2)
                     {
                         marker_delete_fragment(ref Cells[i, j], ref Cells[i, j + 1], ref Cells[i, j + 2]);
                     }
-                    if (i < 5 && j < 16)
+                    if (i < gvars.FW - 2 && j < gvars.FH - 2)
                     {
                         marker_delete_fragment(ref Cells[i, j], ref Cells[i + 1, j + 1], ref Cells[i + 2, j + 2]);
                     }
-                    if (i < 5 && j > 1)
+                    if (i < gvars.FW - 2 && j > 1)
                     {
                         marker_delete_fragment(ref Cells[i, j], ref Cells[i + 1, j - 1], ref Cells[i + 2, j - 2]);
                     }
                 }
             }
             int cnt = 0;
-            for (int i = 0; i < 7; i++)
+            for (int i = 0; i < gvars.FW; i++)
             {
-                for (int j = 0; j < 18; j++)
+                for (int j = 0; j < gvars.FH; j++)
                 {
                     fragment_delete(i, j, ref cnt);
                 }
             }
             int moved = 0;
-            for (int j = 0; j < 18; j++)
+            for (int j = 0; j < gvars.FH; j++)
             {
-                for (int i = 0; i < 7; i++)
+                for (int i = 0; i < gvars.FW; i++)
                 {
                     fragment_GotoDown(i, j, ref moved);
                 }

@@ -11,12 +11,12 @@ namespace acadTetris
     public static partial class GameField
     {
         public static string gField;
-        public static fragment[,] Cells = new fragment[7, 18];
+        public static fragment[,] Cells = new fragment[gvars.FW, gvars.FH];
         public static figure ActiveFigure = null;
 
         public static int CanFigure()
         {
-            int Igen = gvars.Rnd.Next(4);
+            int Igen = gvars.Rnd.Next(gvars.maxLevel_ImageFigure);
             Point parr = new Point(3, 16);
             if (Cells[parr.x, parr.y].post)
             {
@@ -115,7 +115,7 @@ namespace acadTetris
                 var c1 = acad_func.acadnet_Element_GetColor(f1);
                 var c2 = acad_func.acadnet_Element_GetColor(f2);
                 var c3 = acad_func.acadnet_Element_GetColor(f3);
-                if(c1!=7 && c2!=7 && c2 != 7 && c1 == c2 && c2 == c3)
+                if(c1 != gvars.def_Color && c2 != gvars.def_Color && c3 != gvars.def_Color && c1 == c2 && c2 == c3)
                 {
                     f1.canDelete = true;
                     f2.canDelete = true;
@@ -130,9 +130,9 @@ namespace acadTetris
             {
                 Cells[x, y].canDelete = false;
                 Cells[x, y].post = false;
-                Cells[x, y].color = 7;
+                Cells[x, y].color = gvars.def_Color;
                 Cells[x, y].postDelete = true;
-                acad_func.acadnet_Element_SetColor(Cells[x, y].Handle, 7);
+                acad_func.acadnet_Element_SetColor(Cells[x, y].Handle, gvars.def_Color);
                 cdel++;                
             }
         }
@@ -163,20 +163,20 @@ namespace acadTetris
 
         public static void GenerField()
         {
-            for (int i = 0; i < 7; i++)
+            for (int i = 0; i < gvars.FW; i++)
             {
-                for (int j = 0; j < 18; j++)
+                for (int j = 0; j < gvars.FH; j++)
                 {
                     Point2d[] p2darr =
                     {
                         new Point2d(i,j),
                     };
                     Cells[i, j] = new fragment();
-                    Cells[i, j].color = 7;
+                    Cells[i, j].color = gvars.def_Color;
                     Cells[i, j].canDelete = false;
                     Cells[i, j].postDelete = false;
                     Cells[i, j].post = false;
-                    var ent = acad_func.acadnet_Element_Create_Polylines(p2darr, 0.9, 7);
+                    var ent = acad_func.acadnet_Element_Create_Polylines(p2darr, gvars.sc, gvars.def_Color);
 
                     foreach (Entity e in ent)
                     {
@@ -191,20 +191,20 @@ namespace acadTetris
 
             Point2d[] p2darr1 =
             {
-                new Point2d(-1,18),
+                new Point2d(-1,gvars.FH),
                 new Point2d(-1,-1),
-                new Point2d(7,-1),
-                new Point2d(7,18),
+                new Point2d(gvars.FW,-1),
+                new Point2d(gvars.FW,gvars.FH),
             };
-            var ent = acad_func.acadnet_Element_Create_Polyline(p2darr1, 0.4, 7);
+            var ent = acad_func.acadnet_Element_Create_Polyline(p2darr1, gvars.frameWidth, gvars.def_Color);
             gField = acad_func.acadnet_Element_Append(ent);
 
-            var txt = acad_func.acadnet_Element_Create_DBText(gvars.DataScore.Max.val.ToString(), new Point(0, 18), TextHorizontalMode.TextLeft);
+            var txt = acad_func.acadnet_Element_Create_DBText(gvars.DataScore.Max.val.ToString(), new Point(0, gvars.FH), TextHorizontalMode.TextLeft);
             string s1 = acad_func.acadnet_Element_Append(txt);
             gvars.DataScore.Max.TextHandle = s1;
             acad_func.acadnet_Element_SetColor(s1, 30);
 
-            var txt2 = acad_func.acadnet_Element_Create_DBText("0", new Point(6, 18), TextHorizontalMode.TextRight);
+            var txt2 = acad_func.acadnet_Element_Create_DBText("0", new Point(6, gvars.FH), TextHorizontalMode.TextRight);
             string s2 = acad_func.acadnet_Element_Append(txt2);
             gvars.DataScore.Score.TextHandle = s2;
         }
@@ -214,9 +214,9 @@ namespace acadTetris
             acad_func.acadnet_Element_Delete(gvars.DataScore.Max.TextHandle);
             acad_func.acadnet_Element_Delete(gvars.DataScore.Score.TextHandle);
             acad_func.acadnet_Element_Delete(gField);
-            for (int i = 0; i < 7; i++)
+            for (int i = 0; i < gvars.FW; i++)
             {
-                for (int j = 0; j < 18; j++)
+                for (int j = 0; j < gvars.FH; j++)
                 {
                     acad_func.acadnet_Element_Delete(Cells[i, j].Handle);
                 }

@@ -168,12 +168,12 @@ namespace acadTetris
         {
             if (gvars.DataScore.Score.val >= gvars.DataScore.Max.val)
             {
-                acad_func.acadnet_XRecord_Set_String("acad_tet_color_result", "rec1", gvars.DataScore.Score.val.ToString());
+                acad_func.acadnet_XRecord_Set_String(gvars.AC_TET_RES, "rec1", gvars.DataScore.Score.val.ToString());
             }            
         }
         public static void Load_Score()
         {
-            string str = acad_func.acadnet_XRecord_Get_String("acad_tet_color_result", "rec1");
+            string str = acad_func.acadnet_XRecord_Get_String(gvars.AC_TET_RES, "rec1");
             int x = 0;
             bool b=int.TryParse(str ,out x);
             if (b)

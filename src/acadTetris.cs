@@ -35,7 +35,7 @@ namespace acadTetris
         {
             if (string.Compare(
                     e.GlobalCommandName,
-                    "TETRIS",
+                    gvars.AC_COMM,
                     true
                 ) == 0)
                 e.Veto();
@@ -399,7 +399,7 @@ namespace acadTetris
         public bool post, canDelete, postDelete;
         public bool visible()
         {
-            return (color != 7 && color != 0);
+            return (color != gvars.def_Color && color != 0);
         }
     }
 }

@@ -18,7 +18,7 @@ namespace acadTetris
                 {
                     cells[i, j] = new fragment();
                     cells[i, j].canDelete = false;
-                    cells[i, j].color = 7;
+                    cells[i, j].color = gvars.def_Color;
                     cells[i, j].post = false;
                 }
             }
@@ -53,11 +53,11 @@ namespace acadTetris
             {
                 for (int j = 0; j <= 2; j++)
                 {
-                    cells[i, j].color = 7;
+                    cells[i, j].color = gvars.def_Color;
                     fragment ff=GameField.Cells[parr.x + i - 1, parr.y + j - 1];
                     if (!ff.post)
                     {
-                        GameField.Cells[parr.x + i - 1, parr.y + j - 1].color = 7;
+                        GameField.Cells[parr.x + i - 1, parr.y + j - 1].color = gvars.def_Color;
                         acad_func.acadnet_Element_SetColor(ff.Handle, ff.color);
                     }
                 }
@@ -77,8 +77,8 @@ namespace acadTetris
                 {
                     if (IsCrossCell(i, j) && !this.isPostfragment(pos.x + i - 1, pos.y + j - 1))
                     {
-                        GameField.Cells[pos.x + i - 1, pos.y + j - 1].color = 7;
-                        acad_func.acadnet_Element_SetColor(GameField.Cells[pos.x + i - 1, pos.y + j - 1].Handle, 7);
+                        GameField.Cells[pos.x + i - 1, pos.y + j - 1].color = gvars.def_Color;
+                        acad_func.acadnet_Element_SetColor(GameField.Cells[pos.x + i - 1, pos.y + j - 1].Handle, gvars.def_Color);
                     }
                 }
             }
@@ -303,8 +303,8 @@ namespace acadTetris
                             {
                                 if (!GameField.Cells[pos.x + i  + 1, pos.y + j   - 1].post)
                                 {
-                                    GameField.Cells[pos.x + i + 1, pos.y + j - 1].color = 7;
-                                    acad_func.acadnet_Element_SetColor(GameField.Cells[pos.x + i + 1, pos.y + j - 1].Handle, 7);
+                                    GameField.Cells[pos.x + i + 1, pos.y + j - 1].color = gvars.def_Color;
+                                    acad_func.acadnet_Element_SetColor(GameField.Cells[pos.x + i + 1, pos.y + j - 1].Handle, gvars.def_Color);
                                     GameField.Cells[pos.x, pos.y + j - 1].color = this.cells[i, j].color;
                                 }
                             }
@@ -312,15 +312,15 @@ namespace acadTetris
                             {
                                 if (!GameField.Cells[pos.x - i - 1, pos.y + j - 1].post )
                                 {
-                                    GameField.Cells[pos.x - i - 1, pos.y + j - 1].color = 7;
-                                    acad_func.acadnet_Element_SetColor(GameField.Cells[pos.x - i - 1, pos.y + j - 1].Handle, 7);
+                                    GameField.Cells[pos.x - i - 1, pos.y + j - 1].color = gvars.def_Color;
+                                    acad_func.acadnet_Element_SetColor(GameField.Cells[pos.x - i - 1, pos.y + j - 1].Handle, gvars.def_Color);
                                     GameField.Cells[pos.x, pos.y + j - 1].color = this.cells[i, j].color;
                                 }
                             }
                             if (CD && !GameField.Cells[pos.x + i - 1, pos.y + j + 1].post)
                             {
-                                GameField.Cells[pos.x + i - 1, pos.y + j + 1].color = 7;
-                                acad_func.acadnet_Element_SetColor(GameField.Cells[pos.x + i - 1, pos.y + j + 1].Handle, 7);
+                                GameField.Cells[pos.x + i - 1, pos.y + j + 1].color = gvars.def_Color;
+                                acad_func.acadnet_Element_SetColor(GameField.Cells[pos.x + i - 1, pos.y + j + 1].Handle, gvars.def_Color);
                                 GameField.Cells[pos.x, pos.y + j - 1].color = this.cells[i, j].color;
                             }
                         
@@ -380,7 +380,7 @@ namespace acadTetris
                     {
                             int x1 = pos.x + i - 1;
                             int y1 = pos.y + j - 1;
-                            if (x1 >= 0 && x1 < 7 && y1 >= 0)
+                            if (x1 >= 0 && x1 < gvars.FW && y1 >= 0)
                             {
                                 fragment frag = GameField.Cells[x1, y1];
                                 if (!frag.post && frag.visible())
@@ -400,11 +400,11 @@ namespace acadTetris
             {
                 for (int j = 0; j <= 2; j++)
                 {
-                    if (IsCrossCell(i, j) && cells[i, j].color != 7)
+                    if (IsCrossCell(i, j) && cells[i, j].color != gvars.def_Color)
                     {
                         int x1 = pos.x + i - 1;
                         int y1 = pos.y + j - 1;
-                        if (x1 >= 0 && x1 < 7 && y1 >= 0)
+                        if (x1 >= 0 && x1 < gvars.FW && y1 >= 0)
                         {
                             fragment frag = GameField.Cells[x1, y1];
                             if(!frag.post)
