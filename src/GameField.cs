@@ -74,7 +74,6 @@ namespace acadTetris
             int cnt = 0;
             while (y >= 0)
             {
-                var c = acad_func.acadnet_Element_GetColor(Cells[x, y]);
                 if (!Cells[x, y].postDelete) break;
                 
                 y--;
@@ -180,8 +179,7 @@ namespace acadTetris
 
                     foreach (Entity e in ent)
                     {
-                        string str = acad_func.acadnet_Element_Append(e);
-                        Cells[i, j].Handle = str;
+                        Cells[i, j].Handle = acad_func.acadnet_Element_Append(e);
                     }
                 }
             }
@@ -205,8 +203,7 @@ namespace acadTetris
             acad_func.acadnet_Element_SetColor(s1, 30);
 
             var txt2 = acad_func.acadnet_Element_Create_DBText("0", new Point(6, gvars.FH), TextHorizontalMode.TextRight);
-            string s2 = acad_func.acadnet_Element_Append(txt2);
-            gvars.DataScore.Score.TextHandle = s2;
+            gvars.DataScore.Score.TextHandle = acad_func.acadnet_Element_Append(txt2);
         }
         public static void Clear()
         {

@@ -67,8 +67,7 @@ namespace acadTetris
         {
             if (nCode >= 0 && (wParam == (IntPtr)WM_KEYUP))
             {
-                int vkCode1 = Marshal.ReadInt32(lParam);
-                Keys code = (Keys)vkCode1;
+                Keys code = (Keys)Marshal.ReadInt32(lParam);
                 if (IsKeyValid(code))
                 {
                     if (code == Keys.Q)
@@ -130,9 +129,7 @@ namespace acadTetris
         {
             if (hHook != 0)
             {
-                bool ret = UnhookWindowsHookEx(hHook);
-
-                if (ret == true)
+                if (UnhookWindowsHookEx(hHook))
                 {
                     hHook = 0;
                 }
@@ -175,8 +172,7 @@ namespace acadTetris
         {
             string str = acad_func.acadnet_XRecord_Get_String(gvars.AC_TET_RES, "rec1");
             int x = 0;
-            bool b=int.TryParse(str ,out x);
-            if (b)
+            if (int.TryParse(str, out x))
             {
                 gvars.DataScore.Max.val = x;
             }

@@ -116,8 +116,6 @@ namespace acadTetris
                 {
                     using (Transaction trans = db.TransactionManager.StartTransaction())
                     {
-                        BlockTable bt = trans.GetObject(db.BlockTableId,
-                        OpenMode.ForWrite) as BlockTable;
                         Entity nd = null;
                         try { nd = trans.GetObject(HandleToID(H, db), OpenMode.ForRead, false) as Entity; }
                         catch { }
@@ -161,7 +159,7 @@ namespace acadTetris
                     TextStyleTableRecord txtStyleRecord = new TextStyleTableRecord();
                     if (txtst.Has(StName))
                     {
-                        STyleId = ((trans.GetObject(txtst[StName], OpenMode.ForRead)) as TextStyleTableRecord).ObjectId;
+                        STyleId = txtst[StName];
                     }
                     else
                     {
@@ -199,10 +197,6 @@ namespace acadTetris
             {
                 using (Transaction trans = db.TransactionManager.StartTransaction())
                 {
-                    BlockTable bt = trans.GetObject(db.BlockTableId,
-                    OpenMode.ForWrite) as BlockTable;
-                    BlockTableRecord btr = trans.GetObject(bt[BlockTableRecord.ModelSpace],
-                    OpenMode.ForWrite) as BlockTableRecord;
                     try
                     {
                         Entity nd = trans.GetObject(HandleToID(H, db), OpenMode.ForWrite) as Entity;
@@ -226,10 +220,6 @@ namespace acadTetris
             {
                 using (Transaction trans = db.TransactionManager.StartTransaction())
                 {
-                    BlockTable bt = trans.GetObject(db.BlockTableId,
-                    OpenMode.ForWrite) as BlockTable;
-                    BlockTableRecord btr = trans.GetObject(bt[BlockTableRecord.ModelSpace],
-                    OpenMode.ForWrite) as BlockTableRecord;
                     try
                     {
                         Entity nd = trans.GetObject(HandleToID(H, db), OpenMode.ForWrite) as Entity;
@@ -254,10 +244,6 @@ namespace acadTetris
             {
                 using (Transaction trans = db.TransactionManager.StartTransaction())
                 {
-                    BlockTable bt = trans.GetObject(db.BlockTableId,
-                    OpenMode.ForWrite) as BlockTable;
-                    BlockTableRecord btr = trans.GetObject(bt[BlockTableRecord.ModelSpace],
-                    OpenMode.ForWrite) as BlockTableRecord;
                     try
                     {
                         Entity nd = trans.GetObject(HandleToID(H, db), OpenMode.ForWrite) as Entity;
@@ -314,8 +300,7 @@ namespace acadTetris
 
                         DBDictionary dbDict = trans.GetObject(acLyDict.GetAt(dictName), OpenMode.ForWrite) as DBDictionary;
                         Xrecord xRec = new Xrecord();
-                        DxfCode dCode = DxfCode.Text;
-                        TypedValue[] tdv = new TypedValue[1] { new TypedValue((int)dCode, val) };
+                        TypedValue[] tdv = new TypedValue[1] { new TypedValue((int)DxfCode.Text, val) };
                         xRec.Data = new ResultBuffer(tdv);
                         dbDict.UpgradeOpen();
                         if (dbDict.Contains(keyRec))
